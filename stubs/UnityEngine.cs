@@ -8,7 +8,6 @@ namespace UnityEngine
 {
     public class MonoBehaviour
     {
-        public GameObject gameObject;
     }
 
     public class GameObject
@@ -25,7 +24,7 @@ namespace UnityEngine
         // As in the engine, a new component's Awake runs when it is added.
         public T AddComponent<T>() where T : MonoBehaviour, new()
         {
-            T component = new T { gameObject = this };
+            T component = new T();
             _components.Add(component);
             typeof(T).GetMethod("Awake", Methods)?.Invoke(component, null);
             return component;
