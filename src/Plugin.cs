@@ -48,15 +48,15 @@ namespace BossProgressFoodDuration
         private void Awake()
         {
             _baseMinutes = Bind("BaseMinutes", 20f, "Food duration (minutes) before any Forsaken has been defeated.", 100);
-            float min = 20f;
+            float minutes = 20f;
             for (int i = 0; i < BossNames.Length; i++)
             {
                 // Defaults rise 5 minutes per boss, starting from the 20-minute base and capped at
                 // 50: 25, 30, 35, 40, 45, 50, 50 for Fader.
-                min = Mathf.Min(min + 5f, 50f);
+                minutes = Mathf.Min(minutes + 5f, 50f);
                 // 99 - i lists the boss entries after BaseMinutes (order 100) in progression
                 // order.
-                _bossMinutes.Add(Bind("After" + BossNames[i], min, "Food duration (minutes) once " + BossNames[i] + " has been defeated. If several bosses are defeated, the furthest one in progression order decides.", 99 - i));
+                _bossMinutes.Add(Bind("After" + BossNames[i], minutes, "Food duration (minutes) once " + BossNames[i] + " has been defeated. If several bosses are defeated, the furthest one in progression order decides.", 99 - i));
             }
             DisableFoodDecay = Config.Bind("FoodDecay", "DisableFoodDecay", false, new ConfigDescription(
                 "Off = vanilla: eaten food loses potency (your max health/stamina shrink) as its time runs down.\nOn = no decay: food gives its full bonus until its time runs out, then disappears.",
